@@ -16,7 +16,6 @@ public sealed class ServerProcess : IAsyncDisposable
     private readonly string folder = Directory.CreateTempSubdirectory("dutoanf1-").FullName;
     private McpClient client = null!;
 
-    private string ConnectionString => new SqliteConnectionStringBuilder { DataSource = Path.Combine(folder, "bridge.db"), Pooling = false }.ToString();
 
     /// <summary>
     /// With a chooser, the client offers form elicitation and answers each prompt with its choice.
@@ -56,8 +55,7 @@ public sealed class ServerProcess : IAsyncDisposable
 
     public int CommandCount()
     {
-        using var connection = new SqliteConnection(ConnectionString);
-        connection.Open();
+        using SqliteConnection connection = Open();
         using SqliteCommand command = connection.CreateCommand();
         command.CommandText = "SELECT COUNT(*) FROM commands";
         return Convert.ToInt32(command.ExecuteScalar());
@@ -70,9 +68,8 @@ public sealed class ServerProcess : IAsyncDisposable
     {
         for (int attempt = 0; attempt < 100; attempt++)
         {
-            using (var connection = new SqliteConnection(ConnectionString))
+            using (SqliteConnection connection = Open())
             {
-                connection.Open();
                 using SqliteCommand command = connection.CreateCommand();
                 command.CommandText = "SELECT id, instance_id, kind, payload FROM commands WHERE result IS NULL AND error IS NULL";
                 using SqliteDataReader reader = command.ExecuteReader();
@@ -96,10 +93,16 @@ public sealed class ServerProcess : IAsyncDisposable
         Directory.Delete(folder, true);
     }
 
+    private SqliteConnection Open()
+    {
+        var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Path.Combine(folder, "bridge.db"), Pooling = false }.ToString());
+        connection.Open();
+        return connection;
+    }
+
     private void Execute(string sql, params object[] values)
     {
-        using var connection = new SqliteConnection(ConnectionString);
-        connection.Open();
+        using SqliteConnection connection = Open();
         using SqliteCommand command = connection.CreateCommand();
         command.CommandText = sql;
         for (int i = 0; i < values.Length; i++)
