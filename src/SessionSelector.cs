@@ -296,31 +296,31 @@ public static class WorkTools
 
     [McpServerTool(Name = "xoa_cong_tac", Title = "Xóa công tác", Destructive = true)]
     [Description("Xóa công tác (công việc) theo số dòng và mã từ kết quả liet_ke_cong_tac, cùng các dòng khối lượng của công tác đó.")]
-        public static async Task<string> Delete(
-            SessionSelector selector,
-            BridgeDatabase database,
-            McpServer server,
-            [Description("Số dòng công tác trong bảng F1, lấy từ liet_ke_cong_tac.")] int rowNumber,
-            [Description("Mã công tác tại dòng đó, lấy từ liet_ke_cong_tac để kiểm tra trước khi xóa.")] string code,
-            CancellationToken cancellationToken = default)
+    public static async Task<string> Delete(
+        SessionSelector selector,
+        BridgeDatabase database,
+        McpServer server,
+        [Description("Số dòng công tác trong bảng F1, lấy từ liet_ke_cong_tac.")] int rowNumber,
+        [Description("Mã công tác tại dòng đó, lấy từ liet_ke_cong_tac để kiểm tra trước khi xóa.")] string code,
+        CancellationToken cancellationToken = default)
+    {
+        // Row numbers start at 1; the code is sent with the row so the window can check the
+        // row still holds that item before deleting.
+        if (rowNumber < 1)
         {
-            // Row numbers start at 1; the code is sent with the row so the window can check the
-            // row still holds that item before deleting.
-            if (rowNumber < 1)
-            {
-                throw new McpException("Số dòng phải lớn hơn 0.");
-            }
-            RequireText(code, "Mã công tác");
-
-            string commandId = await selector.EnqueueAsync(server, "delete_work", new { rowNumber, code }, cancellationToken);
-            string result = await database.WaitAsync(commandId, cancellationToken);
-            using JsonDocument document = ParseResult(result, "xóa");
-            if (!HasText(document.RootElement, "message"))
-            {
-                throw new McpException("Dự toán F1 trả kết quả xóa công tác không đúng hợp đồng; kết quả có thể không xác định, không tự gửi lại.");
-            }
-            return result;
+            throw new McpException("Số dòng phải lớn hơn 0.");
         }
+        RequireText(code, "Mã công tác");
+
+        string commandId = await selector.EnqueueAsync(server, "delete_work", new { rowNumber, code }, cancellationToken);
+        string result = await database.WaitAsync(commandId, cancellationToken);
+        using JsonDocument document = ParseResult(result, "xóa");
+        if (!HasText(document.RootElement, "message"))
+        {
+            throw new McpException("Dự toán F1 trả kết quả xóa công tác không đúng hợp đồng; kết quả có thể không xác định, không tự gửi lại.");
+        }
+        return result;
+    }
 
     /// <summary>
     /// Unlike HasText, code, name and unit only need to be strings and may be empty. totalQuantity
@@ -328,14 +328,14 @@ public static class WorkTools
     /// quantityLines array passes.
     /// </summary>
     private static bool IsWorkItem(JsonElement item) => item.ValueKind == JsonValueKind.Object
-    && HasRowNumber(item)
-    && HasString(item, "code")
-    && HasString(item, "name")
-    && HasString(item, "unit")
-    && item.TryGetProperty("totalQuantity", out JsonElement total) && total.ValueKind == JsonValueKind.Number
-    && item.TryGetProperty("quantityLines", out JsonElement lines)
-    && lines.ValueKind == JsonValueKind.Array
-    && lines.EnumerateArray().All(line => line.ValueKind == JsonValueKind.Object && line.TryGetProperty("formula", out JsonElement formula) && formula.ValueKind == JsonValueKind.String);
+        && HasRowNumber(item)
+        && HasString(item, "code")
+        && HasString(item, "name")
+        && HasString(item, "unit")
+        && item.TryGetProperty("totalQuantity", out JsonElement total) && total.ValueKind == JsonValueKind.Number
+        && item.TryGetProperty("quantityLines", out JsonElement lines)
+        && lines.ValueKind == JsonValueKind.Array
+        && lines.EnumerateArray().All(line => line.ValueKind == JsonValueKind.Object && line.TryGetProperty("formula", out JsonElement formula) && formula.ValueKind == JsonValueKind.String);
 
     /// <summary>
     /// The row must fit an Int32 and be positive, so 0, -1 and 1.5 are rejected.
