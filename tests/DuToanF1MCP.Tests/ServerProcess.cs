@@ -16,7 +16,6 @@ public sealed class ServerProcess : IAsyncDisposable
     private readonly string folder = Directory.CreateTempSubdirectory("dutoanf1-").FullName;
     private McpClient client = null!;
 
-
     /// <summary>
     /// With a chooser, the client offers form elicitation and answers each prompt with its choice.
     /// </summary>
